@@ -80,7 +80,7 @@ namespace ui
     private bool  hmap_have_preblur_          = false;
     private int   hmap_preblur_size_          = 1;
     private Core.e_hmap_blur_type hmap_preblur_type_ =
-      Core.e_hmap_blur_type.HMAPBLURTYPE_GAUSSIAN;
+      Core.e_hmap_blur_type.HMAP_BLURTYPE_GAUSSIAN;
     private int   hmap_preblur_threshold_     = 999;
     // Clip minimum/mamxmimum level.
     private bool  hmap_have_clipmin_          = false;
@@ -99,7 +99,7 @@ namespace ui
     private bool  hmap_have_postblur_         = false;
     private int   hmap_postblur_size_         = 1;
     private Core.e_hmap_blur_type hmap_postblur_type_ =
-      Core.e_hmap_blur_type.HMAPBLURTYPE_GAUSSIAN;
+      Core.e_hmap_blur_type.HMAP_BLURTYPE_GAUSSIAN;
     
     // Normal map generation parameters
     private bool  nmap_invx_                 = false;
@@ -108,7 +108,7 @@ namespace ui
     private uint  nmap_shapegain_            = 1;
     private uint  nmap_blur_size_            = 0;
     private Core.e_hmap_blur_type nmap_blur_type_ =
-      Core.e_hmap_blur_type.HMAPBLURTYPE_GAUSSIAN;
+      Core.e_hmap_blur_type.HMAP_BLURTYPE_GAUSSIAN;
     private bool  nmap_sharpen_              = false;
     
     // Thumbnail images for maps
@@ -845,7 +845,7 @@ namespace ui
         Core.delete_imgbuf(imgbuf_hmap_);
       }
 
-      uint flags = 0;
+      int flags = 0;
       flags |= (hmap_preequalize_
         ? Core.CALCHMAPFROMPHOTO_FLAG_PREEQUALIZE : 0);
 
