@@ -136,8 +136,8 @@ namespace ui
 
     
     /// <summary>
-    /// Thumbnails and the preview start out as black bitmaps so the window has something to show
-    /// before any photo is loaded.
+    /// Thumbnails, the preview and the height and normal maps start out as black bitmaps so the
+    /// window has something to show before any photo is loaded.
     /// </summary>
     public MainController()
     {
@@ -169,6 +169,14 @@ namespace ui
       bmp_textureview_ = new WriteableBitmap(
         512, 512, 96, 96, PixelFormats.Bgr32, null);
       fill_bmp(bmp_textureview_, 0, 0, 0);
+
+      bmp_hmap_ = new WriteableBitmap(
+        512, 512, 96, 96, PixelFormats.Bgr32, null);
+      fill_bmp(bmp_hmap_, 0, 0, 0);
+
+      bmp_nmap_ = new WriteableBitmap(
+        512, 512, 96, 96, PixelFormats.Bgr32, null);
+      fill_bmp(bmp_nmap_, 0, 0, 0);
     }
 
     public MainWindow main_window
