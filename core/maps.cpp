@@ -53,16 +53,29 @@ static void convolve(imgbuf* buf, const std::vector<float>& kernel, bool vertica
 {
   imgbuf* src = clone_imgbuf(buf);
   const int r = (int)kernel.size() / 2;
+  const uint32_t ch = buf->channels;
   for(uint32_t y = 0; y < buf->h; ++y)
-    for(uint32_t x = 0; x < buf->w; ++x)
-      for(uint32_t c = 0; c < buf->channels; ++c)
+  {
+    float* out = buf->row(y);
+    std::fill(out, out + buf->w * ch, 0.0f);
+    for(int i = -r; i <= r; ++i)
+    {
+      const float k = kernel[i + r];
+      if(vertical)
       {
-        float sum = 0.0f;
-        for(int i = -r; i <= r; ++i)
-          sum += kernel[i + r] * (vertical ? src->at(x, clamp_index((int64_t)y + i, buf->h), c)
-                                           : src->at(clamp_index((int64_t)x + i, buf->w), y, c));
-        buf->at(x, y, c) = sum;
+        const float* in = src->row(clamp_index((int64_t)y + i, buf->h));
+        for(uint32_t j = 0; j < buf->w * ch; ++j)
+          out[j] += k * in[j];
       }
+      else
+      {
+        const float* in = src->row(y);
+        for(uint32_t x = 0; x < buf->w; ++x)
+          for(uint32_t c = 0; c < ch; ++c)
+            out[x * ch + c] += k * in[clamp_index((int64_t)x + i, buf->w) * ch + c];
+      }
+    }
+  }
   delete_imgbuf(src);
 }
 
@@ -124,12 +137,16 @@ static void selective_blur(imgbuf* buf, int size, float threshold)
     for(uint32_t x = 0; x < buf->w; ++x)
     {
       const float own = src->at(x, y, 0);
+      const uint32_t x0 = clamp_index((int64_t)x - size, buf->w);
+      const uint32_t x1 = clamp_index((int64_t)x + size, buf->w);
+      const uint32_t y0 = clamp_index((int64_t)y - size, buf->h);
+      const uint32_t y1 = clamp_index((int64_t)y + size, buf->h);
       float sum = 0.0f;
       int count = 0;
-      for(int64_t sy = std::max<int64_t>(0, (int64_t)y - size); sy <= std::min<int64_t>(buf->h - 1, (int64_t)y + size); ++sy)
-        for(int64_t sx = std::max<int64_t>(0, (int64_t)x - size); sx <= std::min<int64_t>(buf->w - 1, (int64_t)x + size); ++sx)
+      for(uint32_t sy = y0; sy <= y1; ++sy)
+        for(uint32_t sx = x0; sx <= x1; ++sx)
         {
-          const float v = src->at((uint32_t)sx, (uint32_t)sy, 0);
+          const float v = src->at(sx, sy, 0);
           if(std::fabs(v - own) <= threshold)
           {
             sum += v;
