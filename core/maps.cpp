@@ -17,7 +17,7 @@ enum
 enum { SRC_R, SRC_G, SRC_B, SRC_RGAVG, SRC_RBAVG, SRC_GBAVG, SRC_RGBAVG };
 enum { BLUR_GAUSSIAN, BLUR_BOX, BLUR_BARTLETT };
 
-// Blur widths of the frequency bands and of the shape gain, as fractions of the image size.
+// Blur widths of the frequency bands and of the shape gain: the image size divided by these.
 static const uint32_t NARROW_BLUR_FRACTION = 32;
 static const uint32_t WIDE_BLUR_FRACTION = 8;
 
