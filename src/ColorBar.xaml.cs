@@ -68,6 +68,7 @@ namespace ui
             set
             {
                 min_color_ = value;
+                bmp_ = null;
                 if (redraw_enabled_)
                 {
                     this.InvalidateVisual();
@@ -82,6 +83,7 @@ namespace ui
             set
             {
                 max_color_ = value;
+                bmp_ = null;
                 if (redraw_enabled_)
                 {
                     this.InvalidateVisual();
@@ -122,6 +124,7 @@ namespace ui
         {
             min_color_ = min_color;
             max_color_ = max_color;
+            bmp_ = null;
             if (redraw_enabled_)
             {
                 this.InvalidateVisual();
@@ -131,8 +134,8 @@ namespace ui
         // bmp_にWritableBitmapを生成する
         private void create_color_bmp()
         {
-            // Width and height are rounded to whole pixels; the bitmap is built once and is not
-            // rebuilt when the control resizes or the colours change.
+            // Width and height are rounded to whole pixels; the bitmap is dropped and rebuilt when
+            // the control resizes or the colours change.
             int w = (int)(this.RenderSize.Width + 0.5);
             int h = (int)(this.RenderSize.Height + 0.5);
             bmp_ = new WriteableBitmap(
@@ -152,7 +155,7 @@ namespace ui
                     new SolidColorBrush(Colors.Black), 1.0);
             }
 
-            // The bitmap is created lazily on first render, when RenderSize is known; before
+            // The bitmap is created lazily at render time, when RenderSize is known; before
             // layout the size would be zero.
             if (bmp_ == null)
             {
@@ -178,6 +181,12 @@ namespace ui
                     pt, 5.0, 5.0, e_handle_pos.HANDLEPOS_TOP,
                     pen_handle_white_);
             }
+        }
+
+        protected override void OnRenderSizeChanged(SizeChangedInfo info)
+        {
+            base.OnRenderSizeChanged(info);
+            bmp_ = null;
         }
 
         // コントロールにハンドル(細い三角形)を描く

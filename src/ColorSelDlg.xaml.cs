@@ -62,12 +62,13 @@ namespace ui
                 result_ = new Color32f(value.R, value.G, value.B);
                 colorbar_r.Pos = result_.R;
                 colorbar_g.Pos = result_.G;
-                // Setting Pos does not notify the observer, so the text boxes are filled
-                // explicitly below.
+                // Setting Pos does not notify the observer, so the text boxes and the preview are
+                // filled explicitly below.
                 colorbar_b.Pos = result_.B;
                 update_colorval_edit(e_channel.CHANNEL_R, result_.R);
                 update_colorval_edit(e_channel.CHANNEL_G, result_.G);
                 update_colorval_edit(e_channel.CHANNEL_B, result_.B);
+                update_rectview_color();
             }
         }
 

@@ -29,9 +29,19 @@ namespace ui
             this.radiobutton_fileformat_jpg.IsChecked = (this.fileformat_ == e_fileformat.JPEG);
             this.button_ok.IsEnabled = (this.filepath_.Length != 0);
         }
-        internal void set_title(string title) { this.title_ = title; }
-        internal void set_filepath(string filepath) { this.filepath_ = filepath; }
-        internal void set_fileformat(e_fileformat fileformat) { this.fileformat_ = fileformat; }
+        // The setters run after the constructor, so each one also shows its value in the controls.
+        internal void set_title(string title) { this.title_ = title; this.Title = title; }
+        internal void set_filepath(string filepath)
+        {
+            this.filepath_ = filepath;
+            this.textbox_file.Text = filepath;
+        }
+        internal void set_fileformat(e_fileformat fileformat)
+        {
+            this.fileformat_ = fileformat;
+            this.radiobutton_fileformat_png.IsChecked = (fileformat == e_fileformat.PNG);
+            this.radiobutton_fileformat_jpg.IsChecked = (fileformat == e_fileformat.JPEG);
+        }
         internal string entered_filepath() { return this.filepath_; }
         internal e_fileformat entered_fileformat() { return this.fileformat_; }
 
@@ -69,6 +79,8 @@ namespace ui
             // The box text is copied only here, so anything typed after browsing replaces the
             // browsed path.
             this.filepath_ = this.textbox_file.Text;
+            Nullable<bool> b = this.radiobutton_fileformat_jpg.IsChecked;
+            this.fileformat_ = (b != null && b.Value) ? e_fileformat.JPEG : e_fileformat.PNG;
 
             // Setting DialogResult closes the dialog, and ShowDialog returns true to the caller.
             this.DialogResult = true;

@@ -52,12 +52,40 @@ namespace ui
             this.radiobutton_channelb_z.IsChecked = (this.channelb_ == e_channel.Z);
             this.button_ok.IsEnabled = (this.filepath_.Length != 0);
         }
-        internal void set_title(string title) { this.title_ = title; }
-        internal void set_filepath(string filepath) { this.filepath_ = filepath; }
-        internal void set_fileformat(e_fileformat fileformat) { this.fileformat_ = fileformat; }
-        internal void set_channelr(e_channel channel) { this.channelr_ = channel; }
-        internal void set_channelg(e_channel channel) { this.channelg_ = channel; }
-        internal void set_channelb(e_channel channel) { this.channelb_ = channel; }
+        // The setters run after the constructor, so each one also shows its value in the controls.
+        internal void set_title(string title) { this.title_ = title; this.Title = title; }
+        internal void set_filepath(string filepath)
+        {
+            this.filepath_ = filepath;
+            this.textbox_file.Text = filepath;
+        }
+        internal void set_fileformat(e_fileformat fileformat)
+        {
+            this.fileformat_ = fileformat;
+            this.radiobutton_fileformat_png.IsChecked = (fileformat == e_fileformat.PNG);
+            this.radiobutton_fileformat_jpg.IsChecked = (fileformat == e_fileformat.JPEG);
+        }
+        internal void set_channelr(e_channel channel)
+        {
+            this.channelr_ = channel;
+            this.radiobutton_channelr_x.IsChecked = (channel == e_channel.X);
+            this.radiobutton_channelr_y.IsChecked = (channel == e_channel.Y);
+            this.radiobutton_channelr_z.IsChecked = (channel == e_channel.Z);
+        }
+        internal void set_channelg(e_channel channel)
+        {
+            this.channelg_ = channel;
+            this.radiobutton_channelg_x.IsChecked = (channel == e_channel.X);
+            this.radiobutton_channelg_y.IsChecked = (channel == e_channel.Y);
+            this.radiobutton_channelg_z.IsChecked = (channel == e_channel.Z);
+        }
+        internal void set_channelb(e_channel channel)
+        {
+            this.channelb_ = channel;
+            this.radiobutton_channelb_x.IsChecked = (channel == e_channel.X);
+            this.radiobutton_channelb_y.IsChecked = (channel == e_channel.Y);
+            this.radiobutton_channelb_z.IsChecked = (channel == e_channel.Z);
+        }
         internal string entered_filepath() { return this.filepath_; }
         internal e_fileformat entered_fileformat() { return this.fileformat_; }
         internal e_channel entered_channelr() { return this.channelr_; }
@@ -98,7 +126,8 @@ namespace ui
             // The box text is copied only here, so anything typed after browsing replaces the
             // browsed path.
             this.filepath_ = this.textbox_file.Text;
-            Nullable<bool> b;
+            Nullable<bool> b = this.radiobutton_fileformat_jpg.IsChecked;
+            this.fileformat_ = (b != null && b.Value) ? e_fileformat.JPEG : e_fileformat.PNG;
             // Each group is read as X first, then Y, and anything else becomes Z. A group with no
             // checked button therefore yields Z. Two channels may get the same axis, because
             // nothing here checks for duplicates.
@@ -121,8 +150,8 @@ namespace ui
                 this.channelb_ = (b != null && b.Value) ? e_channel.Y : e_channel.Z;
             }
 
-            // The channel fields change only on OK, so after a cancel the getters still return the
-            // values from before the dialog opened.
+            // The format and channel fields change only on OK, so after a cancel the getters still
+            // return the values from before the dialog opened.
             this.DialogResult = true;
         }
         private void button_cancel_Click(object sender, RoutedEventArgs e)
