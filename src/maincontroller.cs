@@ -143,39 +143,39 @@ namespace ui
     {
       // Fill thumbnails with black
       bmp_thumbnail_diffusemap_ = new WriteableBitmap(
-        thumbnail_width, thumbnail_height, 96, 96, PixelFormats.Bgr32, null);   
+        thumbnail_width, thumbnail_height, DPI, DPI, PixelFormats.Bgr32, null);   
       fill_bmp(bmp_thumbnail_diffusemap_, 0, 0, 0);
 
       bmp_thumbnail_hmap_ = new WriteableBitmap(
-        thumbnail_width, thumbnail_height, 96, 96, PixelFormats.Bgr32, null);
+        thumbnail_width, thumbnail_height, DPI, DPI, PixelFormats.Bgr32, null);
       fill_bmp(bmp_thumbnail_hmap_, 0, 0, 0);
 
       bmp_thumbnail_nmap_ = new WriteableBitmap(
-        thumbnail_width, thumbnail_height, 96, 96, PixelFormats.Bgr32, null);
+        thumbnail_width, thumbnail_height, DPI, DPI, PixelFormats.Bgr32, null);
       fill_bmp(bmp_thumbnail_nmap_, 0, 0, 0);
 
       bmp_thumbnail_specmap_ = new WriteableBitmap(
-        thumbnail_width, thumbnail_height, 96, 96, PixelFormats.Bgr32, null);
+        thumbnail_width, thumbnail_height, DPI, DPI, PixelFormats.Bgr32, null);
       fill_bmp(bmp_thumbnail_specmap_, 0, 0, 0);
 
       bmp_thumbnail_shininessmap_ = new WriteableBitmap(
-        thumbnail_width, thumbnail_height, 96, 96, PixelFormats.Bgr32, null);
+        thumbnail_width, thumbnail_height, DPI, DPI, PixelFormats.Bgr32, null);
       fill_bmp(bmp_thumbnail_shininessmap_, 0, 0, 0);
 
       bmp_thumbnail_aomap_ = new WriteableBitmap(
-        thumbnail_width, thumbnail_height, 96, 96, PixelFormats.Bgr32, null);
+        thumbnail_width, thumbnail_height, DPI, DPI, PixelFormats.Bgr32, null);
       fill_bmp(bmp_thumbnail_aomap_, 0, 0, 0);
       
       bmp_textureview_ = new WriteableBitmap(
-        512, 512, 96, 96, PixelFormats.Bgr32, null);
+        512, 512, DPI, DPI, PixelFormats.Bgr32, null);
       fill_bmp(bmp_textureview_, 0, 0, 0);
 
       bmp_hmap_ = new WriteableBitmap(
-        512, 512, 96, 96, PixelFormats.Bgr32, null);
+        512, 512, DPI, DPI, PixelFormats.Bgr32, null);
       fill_bmp(bmp_hmap_, 0, 0, 0);
 
       bmp_nmap_ = new WriteableBitmap(
-        512, 512, 96, 96, PixelFormats.Bgr32, null);
+        512, 512, DPI, DPI, PixelFormats.Bgr32, null);
       fill_bmp(bmp_nmap_, 0, 0, 0);
     }
 
@@ -900,7 +900,7 @@ namespace ui
 
       // Convert core image to full resolution WriteableBitmap
       bmp_hmap_ = new WriteableBitmap(
-        (int)(width), (int)(height), 96, 96, PixelFormats.Bgr32, null);
+        (int)(width), (int)(height), DPI, DPI, PixelFormats.Bgr32, null);
       convert_imgbuf_b8g8r8a8(bmp_hmap_, imgbuf_hmap_);
 
       // Convert core image to thumbnail WriteableBitmap
@@ -946,7 +946,7 @@ namespace ui
 
       // Convert core image to full resolution WriteableBitmap
       bmp_nmap_ = new WriteableBitmap(
-        (int)(width), (int)(height), 96, 96, PixelFormats.Bgr32, null);
+        (int)(width), (int)(height), DPI, DPI, PixelFormats.Bgr32, null);
       convert_imgbuf_b8g8r8a8(bmp_nmap_, imgbuf_nmap_);
 
       // Convert core image to thumbnail WriteableBitmap
