@@ -22,7 +22,7 @@ namespace ui {
 			// value assumes every channel value is in 0..7; a larger value throws
 			// IndexOutOfRangeException. The static table is rebuilt with the same contents for
 			// every window.
-			channels2idx_ = new int[8];
+			channels2idx_ = new int[(int)Core.e_hmap_channel.HMAPSRC_COUNT];
 			{
 				int i = 0;
 				channels2idx_[(int)Core.e_hmap_channel.HMAPSRC_RCHANNEL] = 		i++;
@@ -37,7 +37,7 @@ namespace ui {
 
 			// This is the inverse of idx2blurtype_ and is indexed by (int) enum value, so every
 			// blur type must be in 0..2.
-			blurtype2idx_ = new int[3];
+			blurtype2idx_ = new int[(int)Core.e_hmap_blur_type.HMAP_BLURTYPE_COUNT];
 			{
 				int i = 0;
 				blurtype2idx_[(int)Core.e_hmap_blur_type.HMAP_BLURTYPE_GAUSSIAN] =	i++;
