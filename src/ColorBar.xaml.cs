@@ -167,7 +167,7 @@ namespace ui
                 this.RenderSize.Height);
             ctx.DrawImage(bmp_, rc);
             {
-                double w = (float)this.RenderSize.Width;
+                double w = this.RenderSize.Width;
                 // Adding 0.5 nudges the handle onto the pixel centre.
                 double x = pos_ * w + 0.5f;
                 Point pt = new Point(x, this.RenderSize.Height);

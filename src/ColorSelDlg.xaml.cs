@@ -151,9 +151,7 @@ namespace ui
                 return;
             }
             float val = 0.0f;
-            bool success = get_float_val(ref val, text);
-
-            if (success)
+            if (get_float_val(ref val, text))
             {
                 switch (ch)
                 {
@@ -273,7 +271,7 @@ namespace ui
             win_col.R = (byte)((int)(col.R * 255.0f + 0.5f) & 0xFF);
             win_col.G = (byte)((int)(col.G * 255.0f + 0.5f) & 0xFF);
             win_col.B = (byte)((int)(col.B * 255.0f + 0.5f) & 0xFF);
-            win_col.A = (byte)0xFF;
+            win_col.A = 0xFF;
             return win_col;
         }
 

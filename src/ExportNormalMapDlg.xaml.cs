@@ -98,8 +98,7 @@ namespace ui
 
             // OK stays enabled only while the box holds at least one character, whether it was
             // typed or filled in by the browse dialog.
-            bool ena_ok = (textbox.Text.Length != 0);
-            this.button_ok.IsEnabled = ena_ok;
+            this.button_ok.IsEnabled = (textbox.Text.Length != 0);
         }
         private void button_browse_file_Click(object sender, RoutedEventArgs e)
         {
@@ -118,8 +117,7 @@ namespace ui
             this.filepath_ = dlg.FileName;
             this.textbox_file.Text = this.filepath_;
 
-            bool ena_ok = (this.filepath_.Length != 0);
-            this.button_ok.IsEnabled = ena_ok;
+            this.button_ok.IsEnabled = (this.filepath_.Length != 0);
         }
         private void button_ok_Click(object sender, RoutedEventArgs e)
         {

@@ -113,7 +113,7 @@ namespace ui {
 			ret_col.G = (byte)((int)(col.G * 255.0f + 0.5f) & 255);
 			ret_col.B = (byte)((int)(col.B * 255.0f + 0.5f) & 255);
 			// The result is always fully opaque; no alpha is taken from the input.
-			ret_col.A = (byte)255;
+			ret_col.A = 255;
 			return ret_col;
 		}
 

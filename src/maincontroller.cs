@@ -336,8 +336,7 @@ namespace ui
       // Get user entered values
       string  filepath = dlg.entered_filepath();
 
-      StringBuilder err_msg;
-      err_msg = new StringBuilder(1024);
+      StringBuilder err_msg = new StringBuilder(1024);
 
       // Save!
       Core.core_saveimage_png(err_msg, err_msg.Capacity, filepath, imgbuf_hmap_);
@@ -381,8 +380,7 @@ namespace ui
         case ExportNormalMapDlg.e_channel.Y: chan_b = 1; break;
         default                            : chan_b = 2; break; }
 
-      StringBuilder err_msg;
-      err_msg = new StringBuilder(1024);
+      StringBuilder err_msg = new StringBuilder(1024);
 
       // Save!
       Core.core_saveimage_nmap_png(err_msg, err_msg.Capacity, filepath, imgbuf_nmap_,
@@ -439,7 +437,7 @@ namespace ui
       if(percent <= 0) percent = 1;
 
       this.zoom_level_        = e_zoom_level.ZOOMLEVEL_FREE;
-      this.zoom_scale_factor_ = ((double)percent)/100.0;
+      this.zoom_scale_factor_ = percent/100.0;
 
       main_window_.set_preview_zoom(zoom_scale_factor_);
     }
@@ -461,7 +459,7 @@ namespace ui
       // Number of whole wheel notches.
       bool negative = (wheeldelta_accum_ < 0);
       int abs_wheeldelta = (negative ? -wheeldelta_accum_ : wheeldelta_accum_);
-      int wheeldelta_tmp = (int)(abs_wheeldelta/120);
+      int wheeldelta_tmp = abs_wheeldelta/120;
       if(wheeldelta_tmp <= 0)
         return;
 
@@ -787,9 +785,8 @@ namespace ui
       if(result.Length == 0)
         return;
 
-      IntPtr src_imgbuf = System.IntPtr.Zero;
       // A Zero handle signals that loading failed; the current diffuse map is kept in that case.
-      src_imgbuf = Core.load_image(result);
+      IntPtr src_imgbuf = Core.load_image(result);
 
       if(src_imgbuf == System.IntPtr.Zero)
       {
