@@ -459,8 +459,8 @@ namespace ui
       // Number of whole wheel notches.
       bool negative = (wheeldelta_accum_ < 0);
       int abs_wheeldelta = (negative ? -wheeldelta_accum_ : wheeldelta_accum_);
-      int wheeldelta_tmp = abs_wheeldelta/120;
-      if(wheeldelta_tmp <= 0)
+      int wheel_notches = abs_wheeldelta/120;
+      if(wheel_notches <= 0)
         return;
 
       zoom_scale_factor_ += (negative ? -0.1 : 0.1);
@@ -473,7 +473,7 @@ namespace ui
       
       // Whole notches are subtracted with their sign and the remainder is kept; an accumulator of
       // 250 zooms once and keeps 10.
-      wheeldelta_accum_ -= (negative ? -wheeldelta_tmp : wheeldelta_tmp)*120;
+      wheeldelta_accum_ -= (negative ? -wheel_notches : wheel_notches)*120;
 
       zoom_level_ = e_zoom_level.ZOOMLEVEL_FREE;
       
