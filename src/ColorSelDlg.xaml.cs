@@ -262,7 +262,7 @@ namespace ui
             rect_viewcolor.Fill = new SolidColorBrush(color32f_to_wincolor(result_));
         }
 
-        // Color32f形式からWindows Medias Color形式に変換する
+        // Color32f形式からWindows Media Color形式に変換する
         private Color color32f_to_wincolor(Color32f col)
         {
             Color win_col = new Color();

@@ -412,7 +412,7 @@ namespace ui {
 		}
 
 		//------------------------------------------------------------------------------
-		// user iu handling
+		// user ui handling
 		//------------------------------------------------------------------------------
 
 		private void OpenPhoto_Click(object sender, RoutedEventArgs e) {

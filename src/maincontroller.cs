@@ -82,7 +82,7 @@ namespace ui
     private Core.e_hmap_blur_type hmap_preblur_type_ =
       Core.e_hmap_blur_type.HMAP_BLURTYPE_GAUSSIAN;
     private int   hmap_preblur_threshold_     = 999;
-    // Clip minimum/mamxmimum level.
+    // Clip minimum/maximum level.
     private bool  hmap_have_clipmin_          = false;
     private bool  hmap_have_clipmax_          = false;
     private float hmap_clip_min_              = 0.0f;
@@ -1050,7 +1050,7 @@ namespace ui
     /// </summary>
     private void update_nmap_incl_deps()
     {
-      // Relase normal map
+      // Release normal map
       if(imgbuf_nmap_ != IntPtr.Zero)
       {
         Core.delete_imgbuf(imgbuf_nmap_);
