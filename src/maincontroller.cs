@@ -814,7 +814,7 @@ namespace ui
           PixelFormats.Bgr32, null);
       // The thumbnail and height map below read from imgbuf_diffusemap_, so it must be assigned
       // before these calls.
-      convert_imgbuf_b8g8r8a8(bmp_diffusemap_, imgbuf_diffusemap_);
+      convert_imgbuf_b8g8r8x8(bmp_diffusemap_, imgbuf_diffusemap_);
 
       // Convert core image to thumbnail WriteableBitmap
       create_thumbnail(bmp_thumbnail_diffusemap_,
@@ -898,7 +898,7 @@ namespace ui
       // Convert core image to full resolution WriteableBitmap
       bmp_hmap_ = new WriteableBitmap(
         (int)(width), (int)(height), DPI, DPI, PixelFormats.Bgr32, null);
-      convert_imgbuf_b8g8r8a8(bmp_hmap_, imgbuf_hmap_);
+      convert_imgbuf_b8g8r8x8(bmp_hmap_, imgbuf_hmap_);
 
       // Convert core image to thumbnail WriteableBitmap
       create_thumbnail(bmp_thumbnail_hmap_, imgbuf_hmap_, width, height);
@@ -944,7 +944,7 @@ namespace ui
       // Convert core image to full resolution WriteableBitmap
       bmp_nmap_ = new WriteableBitmap(
         (int)(width), (int)(height), DPI, DPI, PixelFormats.Bgr32, null);
-      convert_imgbuf_b8g8r8a8(bmp_nmap_, imgbuf_nmap_);
+      convert_imgbuf_b8g8r8x8(bmp_nmap_, imgbuf_nmap_);
 
       // Convert core image to thumbnail WriteableBitmap
       create_thumbnail(bmp_thumbnail_nmap_, imgbuf_nmap_, width, height);
@@ -976,7 +976,7 @@ namespace ui
       }
 
       if(resampled_imgbuf != IntPtr.Zero)
-        convert_imgbuf_b8g8r8a8(out_, resampled_imgbuf);
+        convert_imgbuf_b8g8r8x8(out_, resampled_imgbuf);
 
       // Only a buffer that imgbuf_resample allocated here is released; when src was used directly
       // it belongs to the caller and must stay alive.
@@ -989,7 +989,7 @@ namespace ui
     /// that large. The Bgr32 format expects 4 bytes per pixel, so one line is width*4 bytes; for a
     /// 512 wide image that is 2048 bytes.
     /// </summary>
-    private void convert_imgbuf_b8g8r8a8(WriteableBitmap bmp, IntPtr imgbuf)
+    private void convert_imgbuf_b8g8r8x8(WriteableBitmap bmp, IntPtr imgbuf)
     {
       int width  = bmp.PixelWidth;
       int height = bmp.PixelHeight;
